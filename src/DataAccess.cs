@@ -13,7 +13,7 @@ namespace BrineZa
         /// Creates a PsqlCommand and PsqlConnection
         /// </summary>
         /// <returns>PsqlCommand</returns>
-        public static PsqlCommand CreatePsqlCommand(bool sysTable)
+        public static PsqlCommand CreatePsqlCommand(bool sysTable = false)
         {
 			// Assigned placeholders so the finally block can call Close even if the factory call
 			// throws.

@@ -37,7 +37,8 @@ namespace BrineZa
                     CalcMonthDates(out startDate, out endDate);
                     break;
                 case "RcdId":
-                    GetChkRcdIdHW(rdr.GetString(2));
+                    if (rdr.Read())
+                        GetChkRcdIdHW(rdr.GetString(2));
                     break;
             }
             // A default DateTime equals DateTime.MinValue, so only the "w"/"W" and "m"/"M"

@@ -1,0 +1,136 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+// The runs share the SQL Server stand-in's port.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ReporterTool.Tests
+{
+    /// <summary>
+    /// Runs reporter_tool.exe as a user does, through stubs/run.sh, in a new run folder on the sample
+    /// data, and reads what it wrote.
+    /// </summary>
+    public class RunFolder
+    {
+        static readonly string Top = FindTop(AppDomain.CurrentDomain.BaseDirectory);
+
+        public readonly string Dir = Path.Combine(Path.GetTempPath(), "reporter_tool_" + Guid.NewGuid().ToString("N"));
+
+        static string FindTop(string dir) =>
+            File.Exists(Path.Combine(dir, "stubs", "run.sh")) ? dir : FindTop(Path.GetDirectoryName(dir.TrimEnd('/')));
+
+        public int Run(params string[] args)
+        {
+            var start = new ProcessStartInfo("bash", "\"" + Path.Combine(Top, "stubs", "run.sh") + "\" " + string.Join(" ", args))
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            };
+            start.EnvironmentVariables["RUN_DIR"] = Dir;
+            using (Process process = Process.Start(start))
+            {
+                Output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+                process.WaitForExit();
+                return process.ExitCode;
+            }
+        }
+
+        public string Output { get; private set; }
+
+        /// <summary>Rows of the usage database, columns joined by '|', one row a line.</summary>
+        public string Query(string sql)
+        {
+            var start = new ProcessStartInfo("sqlite3", "\"" + Path.Combine(Dir, "usage.db") + "\" \"" + sql + "\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            };
+            using (Process process = Process.Start(start))
+                return process.StandardOutput.ReadToEnd().Trim();
+        }
+    }
+
+    /// <summary>One `m` run on the sample data, shared by the tests that read it.</summary>
+    public class MonthRun : RunFolder
+    {
+        public readonly int ExitCode;
+
+        public MonthRun() => ExitCode = Run("m");
+    }
+
+    public class ReportTests : IClassFixture<MonthRun>
+    {
+        const string Serials = "SMPR-0001-0002-3|SMSM-0001-0002-3|4.12.3";
+        static readonly DateTime MonthStart = new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1).AddMonths(-1);
+        readonly MonthRun month;
+
+        public ReportTests(MonthRun month) => this.month = month;
+
+        [Fact]
+        public void NoModeArgument_ExitsOneAndWritesNothing()
+        {
+            var run = new RunFolder();
+            Assert.Equal(1, run.Run());
+            Assert.Equal("0", run.Query("SELECT (SELECT COUNT(*) FROM CheckCnt) + (SELECT COUNT(*) FROM W21099Cnt)"));
+        }
+
+        [Fact]
+        public void RcdId_ReadsTheSampleDataAndExitsZero()
+        {
+            Assert.Equal(0, new RunFolder().Run("RcdId"));
+        }
+
+        [Fact]
+        public void Month_WritesPostedChecksPerFrequency_LeavingOutAdjustedVoidedUnpostedAndDemo()
+        {
+            Assert.Equal(0, month.ExitCode);
+            string start = MonthStart.ToString("yyyy-MM-dd");
+            string end = MonthStart.AddMonths(1).AddDays(-1).ToString("yyyy-MM-dd");
+            // FreqType 1 has an adjustment, a voided and an unposted check beside its two; FreqType 3
+            // has only such checks.
+            Assert.Equal($"0|3|2|15|{start}|{end}|{Serials}\n1|2|2|15|{start}|{end}|{Serials}",
+                month.Query("SELECT FreqType, PrCheckCnt, PrEmpCnt, ChkRcdId_HW, date(PrdStartDate), date(PrdEndDate), " +
+                    "SerialNo, SystemSerialNo, VersionNo FROM CheckCnt WHERE CompanyId = 'ACME' AND FreqType IN (0, 1, 3) ORDER BY FreqType"));
+            Assert.Equal("0", month.Query("SELECT (SELECT COUNT(*) FROM CheckCnt WHERE CompanyId = 'Demo') + " +
+                "(SELECT COUNT(*) FROM W21099Cnt WHERE CompanyId = 'Demo') + (SELECT COUNT(*) FROM ApCheckCnt WHERE CompanyId = 'Demo')"));
+        }
+
+        [Fact]
+        public void Month_WritesActiveClientCountsUnderTheCheckCountRow_OnlyForCategoryThreeAndFour()
+        {
+            Assert.Equal("PEOCO|4|4|C1|2\nPEOCO|4|4|C2|1\nPEOCO|4|4|C4|0",
+                month.Query("SELECT c.CompanyId, c.PrCheckCnt, c.PrEmpCnt, cl.ClientCode, cl.ClntPRChkCnt FROM ClntChkCnt cl " +
+                    "JOIN CheckCnt c ON c.ID = cl.ChkCnt_ID ORDER BY cl.ClientCode"));
+        }
+
+        [Fact]
+        public void Month_WritesLastYearsW2And1099Counts()
+        {
+            Assert.Equal($"3|2|{DateTime.Now.Year - 1}|SMPR-0001-0002-3",
+                month.Query("SELECT CntW2, Cnt1099, Year, SerialNo FROM W21099Cnt WHERE CompanyId = 'ACME'"));
+        }
+
+        [Fact]
+        public void Week_WritesThePreviousSundayToSaturdayWeek()
+        {
+            var run = new RunFolder();
+            Assert.Equal(0, run.Run("w"));
+            DateTime sunday = DateTime.Now.AddDays(-(int)DateTime.Now.DayOfWeek - 7);
+            Assert.Equal($"ACME|2|3|2|{sunday:yyyy-MM-dd}|{sunday.AddDays(6):yyyy-MM-dd}|{Serials}",
+                run.Query("SELECT CompanyId, FreqType, PrCheckCnt, PrEmpCnt, date(PrdStartDate), date(PrdEndDate), " +
+                    "SerialNo, SystemSerialNo, VersionNo FROM CheckCnt"));
+        }
+
+        [Fact]
+        public void SecondMonthRun_UpdatesTheYearsRows()
+        {
+            var run = new RunFolder();
+            run.Run("m");
+            Assert.Equal(0, run.Run("m"));
+            Assert.Equal("1|1", run.Query("SELECT COUNT(*), MIN(DateUpdated IS NOT NULL) FROM W21099Cnt WHERE CompanyId = 'ACME'"));
+        }
+    }
+}
