@@ -103,6 +103,25 @@ namespace BrineZa
                             npSerialNo = npSerialNo.Substring(0, 16).Trim();
                         }
                     }
+                    if (smSerialNo == null)
+                    {
+                        try
+                        {
+                            smSerialNo = GetSymSerialNumber(exePath, companyDb);
+                            if (string.IsNullOrEmpty(smSerialNo))
+                                smSerialNo = "Not Found";
+                        }
+                        catch (Exception)
+                        {
+                            smSerialNo = "Not Found";
+                            continue;
+                        }
+
+                        if (smSerialNo != "Not Found")
+                        {
+                            smSerialNo = smSerialNo.Substring(0, 16).Trim();
+                        }
+                    }
                     bool errorFlag = false;
                     // Frequency types 0 through 7 are queried one at a time. Each one gets its own
                     // CheckCnt row.
@@ -204,6 +223,22 @@ namespace BrineZa
                         ex.Data.Add("Add2Message", "CompanyID: " + companyId + " Database: " + companyDb);
                         Helpers.LogError(ex, ex.Message.Contains("Error 12") ? System.Diagnostics.EventLogEntryType.Error : System.Diagnostics.EventLogEntryType.Information);
                     }
+
+                    try
+                    {
+                        UpdateSymTable(new UpdateSysFields
+                        {
+                            SerialNo = smSerialNo,
+                            CompanyId = companyId,
+                            Count = GetSymHitCnt(companyDb, startDate, endDate),
+                            CreatedDate = startDate
+                        });
+                    }
+                    catch (Exception ex)
+                    {
+                        ex.Data.Add("Add2Message", "CompanyID: " + companyId + " Database: " + companyDb);
+                        Helpers.LogError(ex, ex.Message.Contains("Error 12") ? System.Diagnostics.EventLogEntryType.Error : System.Diagnostics.EventLogEntryType.Information);
+                    }
                 }
             }
 
@@ -245,7 +280,7 @@ namespace BrineZa
                 sbQuery.Append("ApCheckCnt");
                 sbQuery.Append(" (CompanyId, SerialNo, ApCheckCnt, ");
                 sbQuery.Append("PrdStartDate, PrdEndDate, LastAttemptDate, ");
-                sbQuery.Append("DateReceived, SerialNo, SystemSerialNo, versionNo) ");
+                sbQuery.Append("DateReceived, SystemSerialNo, versionNo) ");
                 sbQuery.Append("VALUES(");
                 sbQuery.Append("'" + SqlEscape(fields.CompanyId) + "', ");
                 sbQuery.Append("'" + SqlEscape(fields.SerialNo) + "', ");
@@ -253,9 +288,8 @@ namespace BrineZa
                 sbQuery.Append("CAST('" + fields.StartDate.ToString() + "' AS DATETIME), ");
                 sbQuery.Append("CAST('" + fields.EndDate.ToString() + "' AS DATETIME), ");
                 sbQuery.Append("getdate(), getdate(), ");
-                sbQuery.Append("'" + SqlEscape(fields.SerialNo) + "',");
                 sbQuery.Append("'" + SqlEscape(fields.SystemSerialNo) + "',");
-                sbQuery.Append("'" + SqlEscape(fields.VersionNo) + "'");
+                sbQuery.Append("'" + SqlEscape(fields.VersionNo) + "')");
             }
             else
             {

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 // The runs share the SQL Server stand-in's port.
@@ -16,7 +17,7 @@ namespace ReporterTool.Tests
     {
         static readonly string Top = FindTop(AppDomain.CurrentDomain.BaseDirectory);
 
-        public readonly string Dir = Path.Combine(Path.GetTempPath(), "reporter_tool_" + Guid.NewGuid().ToString("N"));
+        public readonly string Dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "runs", Guid.NewGuid().ToString("N"));
 
         static string FindTop(string dir) =>
             File.Exists(Path.Combine(dir, "stubs", "run.sh")) ? dir : FindTop(Path.GetDirectoryName(dir.TrimEnd('/')));
@@ -114,6 +115,21 @@ namespace ReporterTool.Tests
         }
 
         [Fact]
+        public void Month_WritesTheApCheckCountUnderTheSySerial()
+        {
+            Assert.Equal($"SMSY-0001-0002-3|3|{MonthStart:yyyy-MM-dd}|4.12.3",
+                month.Query("SELECT SerialNo, ApCheckCnt, date(PrdStartDate), VersionNo FROM ApCheckCnt WHERE CompanyId = 'ACME'"));
+            Assert.Contains("AP Check Cnt = 3", month.Output);
+        }
+
+        [Fact]
+        public void Month_WritesTheTaxEngineHitCountUnderTheSySerial()
+        {
+            Assert.Equal($"SMSY-0001-0002-3|2|{MonthStart:yyyy-MM-dd}",
+                month.Query("SELECT SerialNo, Count, date(CreatedDate) FROM SymCnt WHERE CompanyId = 'ACME'"));
+        }
+
+        [Fact]
         public void Week_WritesThePreviousSundayToSaturdayWeek()
         {
             var run = new RunFolder();
@@ -125,12 +141,38 @@ namespace ReporterTool.Tests
         }
 
         [Fact]
-        public void SecondMonthRun_UpdatesTheYearsRows()
+        public void SecondMonthRun_UpdatesTheYearsAndThePeriodsRows()
         {
             var run = new RunFolder();
             run.Run("m");
             Assert.Equal(0, run.Run("m"));
-            Assert.Equal("1|1", run.Query("SELECT COUNT(*), MIN(DateUpdated IS NOT NULL) FROM W21099Cnt WHERE CompanyId = 'ACME'"));
+            Assert.Equal("1|1\n1|1|3\n1|1|2", run.Query(
+                "SELECT COUNT(*), MIN(DateUpdated IS NOT NULL) FROM W21099Cnt WHERE CompanyId = 'ACME'; " +
+                "SELECT COUNT(*), MIN(UpdatedDate IS NOT NULL), MAX(ApCheckCnt) FROM ApCheckCnt WHERE CompanyId = 'ACME'; " +
+                "SELECT COUNT(*), MIN(UpdatedDate IS NOT NULL), MAX(Count) FROM SymCnt WHERE CompanyId = 'ACME'"));
+        }
+
+        [Fact]
+        public void MissingCompanyDatabase_IsLoggedAsWarningAndTheOthersAreStillWritten()
+        {
+            var run = new RunFolder();
+            run.Run("RcdId");
+            File.Delete(Path.Combine(run.Dir, "PEOCO.db"));
+            Assert.Equal(0, run.Run("m"));
+            Assert.Contains(Directory.GetFiles(Path.Combine(run.Dir, "eventlog", "Application"), "*.log").Select(File.ReadAllText),
+                entry => entry.Contains("EntryType: 2") && entry.Contains("CompanyID: PEOCO Database: PEOCO") && entry.Contains("Error 12"));
+            Assert.Equal("ACME|ACME", run.Query("SELECT (SELECT MAX(CompanyId) FROM CheckCnt), (SELECT MAX(CompanyId) FROM ApCheckCnt)"));
+        }
+
+        [Fact]
+        public void WithoutSmInFD2Dat_SerialsComeFromNpInFD2()
+        {
+            var run = new RunFolder();
+            run.Run("RcdId");
+            File.Delete(Path.Combine(run.Dir, "Sm_InFD2.DAT"));
+            Assert.Equal(0, run.Run("m"));
+            Assert.Equal("NPPR-0001-0002-3|NPNP-0001-0002-3|NPSY-0001-0002-3", run.Query(
+                "SELECT c.SerialNo, c.SystemSerialNo, a.SerialNo FROM CheckCnt c JOIN ApCheckCnt a ON a.CompanyId = c.CompanyId WHERE c.FreqType = 0 AND c.CompanyId = 'ACME'"));
         }
     }
 }
