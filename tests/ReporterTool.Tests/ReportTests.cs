@@ -152,13 +152,20 @@ namespace ReporterTool.Tests
                 "SELECT COUNT(*), MIN(UpdatedDate IS NOT NULL), MAX(Count) FROM SymCnt WHERE CompanyId = 'ACME'"));
         }
 
-        [Fact]
-        public void MissingCompanyDatabase_IsLoggedAsWarningAndTheOthersAreStillWritten()
+        /// <summary>Lays the sample out (an RcdId run), deletes one of its files, then runs `m`.</summary>
+        static RunFolder MonthRunWithout(string file)
         {
             var run = new RunFolder();
             run.Run("RcdId");
-            File.Delete(Path.Combine(run.Dir, "PEOCO.db"));
+            File.Delete(Path.Combine(run.Dir, file));
             Assert.Equal(0, run.Run("m"));
+            return run;
+        }
+
+        [Fact]
+        public void MissingCompanyDatabase_IsLoggedAsWarningAndTheOthersAreStillWritten()
+        {
+            RunFolder run = MonthRunWithout("PEOCO.db");
             Assert.Contains(Directory.GetFiles(Path.Combine(run.Dir, "eventlog", "Application"), "*.log").Select(File.ReadAllText),
                 entry => entry.Contains("EntryType: 2") && entry.Contains("CompanyID: PEOCO Database: PEOCO") && entry.Contains("Error 12"));
             Assert.Equal("ACME|ACME", run.Query("SELECT (SELECT MAX(CompanyId) FROM CheckCnt), (SELECT MAX(CompanyId) FROM ApCheckCnt)"));
@@ -167,10 +174,7 @@ namespace ReporterTool.Tests
         [Fact]
         public void WithoutSmInFD2Dat_SerialsComeFromNpInFD2()
         {
-            var run = new RunFolder();
-            run.Run("RcdId");
-            File.Delete(Path.Combine(run.Dir, "Sm_InFD2.DAT"));
-            Assert.Equal(0, run.Run("m"));
+            RunFolder run = MonthRunWithout("Sm_InFD2.DAT");
             Assert.Equal("NPPR-0001-0002-3|NPNP-0001-0002-3|NPSY-0001-0002-3", run.Query(
                 "SELECT c.SerialNo, c.SystemSerialNo, a.SerialNo FROM CheckCnt c JOIN ApCheckCnt a ON a.CompanyId = c.CompanyId WHERE c.FreqType = 0 AND c.CompanyId = 'ACME'"));
         }
