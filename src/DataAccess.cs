@@ -209,8 +209,7 @@ namespace BrineZa
         }
 
         /// <summary>
-        /// Any failure, including a null result or a non-Int32 value, returns 0, so a real count of
-        /// 0 cannot be told apart from an error.
+        /// Any failure, including a null result or a non-Int32 value, is thrown to the caller.
         /// </summary>
         public static int ExecuteScalar(string queryString, string connectionString)
         {
@@ -230,7 +229,7 @@ namespace BrineZa
             }
             catch(Exception)
             {
-                return 0;
+                throw;
             }
             return counter;
         }
@@ -252,7 +251,7 @@ namespace BrineZa
             }
             catch(Exception)
             {
-                return 0;
+                throw;
             }
             return counter;
         }

@@ -95,8 +95,8 @@ namespace BrineZa
                 return true;
             }
 
-            // Mddyyyy
-            if (DateTime.TryParseExact(dateString, "Mddyyyy", culture, DateTimeStyles.None, out dateValue))
+            // Mddyyyy, read as MMddyyyy after a leading zero: a single M would take two digits
+            if (DateTime.TryParseExact("0" + dateString, "MMddyyyy", culture, DateTimeStyles.None, out dateValue))
             {
                 return true;
             }
@@ -107,8 +107,8 @@ namespace BrineZa
                 return true;
             }
 
-            // Mddyy
-            if (DateTime.TryParseExact(dateString, "Mddyy", culture, DateTimeStyles.None, out dateValue))
+            // Mddyy, read as MMddyy after a leading zero: a single M would take two digits
+            if (DateTime.TryParseExact("0" + dateString, "MMddyy", culture, DateTimeStyles.None, out dateValue))
             {
                 return true;
             }
@@ -138,8 +138,10 @@ namespace BrineZa
             }
 
             // "." targets the local machine's Application log.
-            EventLog myLog = new System.Diagnostics.EventLog(logName, serverName, sourceName);
-            myLog.WriteEntry(message.ToString(), errorType);
+            using (EventLog myLog = new System.Diagnostics.EventLog(logName, serverName, sourceName))
+            {
+                myLog.WriteEntry(message.ToString(), errorType);
+            }
         }
     }
 }

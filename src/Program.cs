@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -68,19 +69,19 @@ namespace BrineZa
                             if (string.IsNullOrEmpty(serialNo))
                                 serialNo = "Not Found";
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
                             serialNo = "Not Found";
-                            // A failed lookup skips this company entirely: no check, W-2/1099 or
-                            // AP counts are written for it.
-                            continue;
+                            // A failed lookup is logged, and this company is still reported.
+                            ex.Data.Add("Add2Message", "CompanyID: " + companyId + " Database: " + companyDb);
+                            Helpers.LogError(ex, ex.Message.Contains("Error 12") ? System.Diagnostics.EventLogEntryType.Warning : System.Diagnostics.EventLogEntryType.Information);
                         }
 
                         if (serialNo != "Not Found")
                         {
-                            // The stored serial must be at least 16 characters long. A shorter
-                            // value throws here, outside the try, and ends the run.
-                            serialNo = serialNo.Substring(0, 16).Trim();
+                            // At most the first 16 characters are kept; a shorter serial is kept
+                            // whole.
+                            serialNo = serialNo.Substring(0, Math.Min(16, serialNo.Length)).Trim();
                         }
                     }
 
@@ -92,15 +93,16 @@ namespace BrineZa
                             if (string.IsNullOrEmpty(npSerialNo))
                                 npSerialNo = "Not Found";
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
                             npSerialNo = "Not Found";
-                            continue;
+                            ex.Data.Add("Add2Message", "CompanyID: " + companyId + " Database: " + companyDb);
+                            Helpers.LogError(ex, ex.Message.Contains("Error 12") ? System.Diagnostics.EventLogEntryType.Warning : System.Diagnostics.EventLogEntryType.Information);
                         }
 
                         if (npSerialNo != "Not Found")
                         {
-                            npSerialNo = npSerialNo.Substring(0, 16).Trim();
+                            npSerialNo = npSerialNo.Substring(0, Math.Min(16, npSerialNo.Length)).Trim();
                         }
                     }
                     if (smSerialNo == null)
@@ -111,15 +113,16 @@ namespace BrineZa
                             if (string.IsNullOrEmpty(smSerialNo))
                                 smSerialNo = "Not Found";
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
                             smSerialNo = "Not Found";
-                            continue;
+                            ex.Data.Add("Add2Message", "CompanyID: " + companyId + " Database: " + companyDb);
+                            Helpers.LogError(ex, ex.Message.Contains("Error 12") ? System.Diagnostics.EventLogEntryType.Warning : System.Diagnostics.EventLogEntryType.Information);
                         }
 
                         if (smSerialNo != "Not Found")
                         {
-                            smSerialNo = smSerialNo.Substring(0, 16).Trim();
+                            smSerialNo = smSerialNo.Substring(0, Math.Min(16, smSerialNo.Length)).Trim();
                         }
                     }
                     bool errorFlag = false;
@@ -263,10 +266,9 @@ namespace BrineZa
             sbQuery.Append("' AND SerialNo = '");
             sbQuery.Append(SqlEscape(fields.SerialNo));
             sbQuery.Append("' AND PrdStartDate = '");
-            // The period start is matched by its DateTime.ToString text. The text therefore
-            // depends on the machine's culture and includes the time of day taken from
-            // DateTime.Now.
-            sbQuery.Append(fields.StartDate.ToString() + "'");
+            // The period start is matched by its DateTime.ToString text in the invariant culture.
+            // The text includes the time of day taken from DateTime.Now.
+            sbQuery.Append(fields.StartDate.ToString(CultureInfo.InvariantCulture) + "'");
 
             int recCount = DataAccess.ExecuteScalar(sbQuery.ToString(), VelvatraDbConfig.DbSqlConnectionString);
             // This is an upsert done in two round trips: count first, then insert or update. The
@@ -285,8 +287,8 @@ namespace BrineZa
                 sbQuery.Append("'" + SqlEscape(fields.CompanyId) + "', ");
                 sbQuery.Append("'" + SqlEscape(fields.SerialNo) + "', ");
                 sbQuery.Append(fields.CheckCnt.ToString() + ", ");
-                sbQuery.Append("CAST('" + fields.StartDate.ToString() + "' AS DATETIME), ");
-                sbQuery.Append("CAST('" + fields.EndDate.ToString() + "' AS DATETIME), ");
+                sbQuery.Append("CAST('" + fields.StartDate.ToString(CultureInfo.InvariantCulture) + "' AS DATETIME), ");
+                sbQuery.Append("CAST('" + fields.EndDate.ToString(CultureInfo.InvariantCulture) + "' AS DATETIME), ");
                 sbQuery.Append("getdate(), getdate(), ");
                 sbQuery.Append("'" + SqlEscape(fields.SystemSerialNo) + "',");
                 sbQuery.Append("'" + SqlEscape(fields.VersionNo) + "')");
@@ -316,7 +318,7 @@ namespace BrineZa
             sbQuery.Append("' AND SerialNo = '");
             sbQuery.Append(SqlEscape(fields.SerialNo));
             sbQuery.Append("' AND CreatedDate = '");
-            sbQuery.Append(fields.CreatedDate.ToString() + "'");
+            sbQuery.Append(fields.CreatedDate.ToString(CultureInfo.InvariantCulture) + "'");
 
             int recCount = DataAccess.ExecuteScalar(sbQuery.ToString(), VelvatraDbConfig.DbSqlConnectionString);
             // Same count-then-insert-or-update pattern as the AP table. The update ignores
@@ -333,7 +335,7 @@ namespace BrineZa
                 sbQuery.Append("'" + SqlEscape(fields.CompanyId) + "',");
                 sbQuery.Append("'" + SqlEscape(fields.SerialNo) + "', ");
                 sbQuery.Append(fields.Count.ToString() + ", ");
-                sbQuery.Append("CAST('" + fields.CreatedDate.ToString() + "' AS DATETIME)) ");
+                sbQuery.Append("CAST('" + fields.CreatedDate.ToString(CultureInfo.InvariantCulture) + "' AS DATETIME)) ");
             }
             else
             {
@@ -365,9 +367,9 @@ namespace BrineZa
             sbQuery.Append("WHERE ");
             sbQuery.Append("tx.DateCreated BETWEEN ");
             // Only the date part is sent, so BETWEEN covers whole days from start to end.
-            sbQuery.Append("{d '" + Helpers.FormatDateForPervasive(stDate.ToShortDateString()) + "'} ");
+            sbQuery.Append("{d '" + Helpers.FormatDateForPervasive(stDate.ToString("d", CultureInfo.InvariantCulture)) + "'} ");
             sbQuery.Append("AND ");
-            sbQuery.Append("{d '" + Helpers.FormatDateForPervasive(endDate.ToShortDateString()) + "'} ");
+            sbQuery.Append("{d '" + Helpers.FormatDateForPervasive(endDate.ToString("d", CultureInfo.InvariantCulture)) + "'} ");
 
             cmd.Parameters.Clear();
             cmd.CommandText = sbQuery.ToString();
@@ -500,9 +502,9 @@ namespace BrineZa
             sbQuery.Append("FROM ");
             sbQuery.Append("Pr_Ck3");
             sbQuery.Append(" WHERE PostPRDate BETWEEN ");
-            sbQuery.Append("{d' " + Helpers.FormatDateForPervasive(startDate.ToShortDateString()) + "'} ");
+            sbQuery.Append("{d' " + Helpers.FormatDateForPervasive(startDate.ToString("d", CultureInfo.InvariantCulture)) + "'} ");
             sbQuery.Append("AND ");
-            sbQuery.Append("{d' " + Helpers.FormatDateForPervasive(endDate.ToShortDateString()) + "'} ");
+            sbQuery.Append("{d' " + Helpers.FormatDateForPervasive(endDate.ToString("d", CultureInfo.InvariantCulture)) + "'} ");
             // Parameters bind by position to the "?" markers, not by name. The AddWithValue calls
             // below must stay in the same order as FreqType, ChkType, Voided and PostPR appear
             // here.
@@ -549,9 +551,9 @@ namespace BrineZa
                 sbQuery.Append("WHERE ");
                 sbQuery.Append("ck.ChkType != ? AND ck.Voided = ? AND ck.PostPr = ? ");
                 sbQuery.Append("AND ck.PostPRDate BETWEEN ");
-                sbQuery.Append("{d '" + Helpers.FormatDateForPervasive(startDate.ToShortDateString()) + "'} ");
+                sbQuery.Append("{d '" + Helpers.FormatDateForPervasive(startDate.ToString("d", CultureInfo.InvariantCulture)) + "'} ");
                 sbQuery.Append("AND ");
-                sbQuery.Append("{d '" + Helpers.FormatDateForPervasive(endDate.ToShortDateString()) + "'} ");
+                sbQuery.Append("{d '" + Helpers.FormatDateForPervasive(endDate.ToString("d", CultureInfo.InvariantCulture)) + "'} ");
                 // Both markers take the same client code. The check's employee must belong to the
                 // client, and that client code must exist in Pr_Clnt3.
                 sbQuery.Append("AND em.ClientCode = ? AND cl.TypeCode = ?; ");
@@ -629,9 +631,9 @@ namespace BrineZa
             StringBuilder sbQuery = new StringBuilder("SELECT COUNT(*) FROM ");
             sbQuery.Append("Ap_Ck");
             sbQuery.Append(" WHERE CreateDate BETWEEN ");
-            sbQuery.Append("{d' " + Helpers.FormatDateForPervasive(startDate.ToShortDateString()) + "'} ");
+            sbQuery.Append("{d' " + Helpers.FormatDateForPervasive(startDate.ToString("d", CultureInfo.InvariantCulture)) + "'} ");
             sbQuery.Append("AND ");
-            sbQuery.Append("{d' " + Helpers.FormatDateForPervasive(endDate.ToShortDateString()) + "'} ");
+            sbQuery.Append("{d' " + Helpers.FormatDateForPervasive(endDate.ToString("d", CultureInfo.InvariantCulture)) + "'} ");
 
             PsqlCommand cmd = DataAccess.CreatePsqlCommand();
             cmd.Parameters.Clear();
@@ -733,8 +735,8 @@ namespace BrineZa
                 sbQuery.Append(fields.CheckCnt.ToString() + ",");
                 sbQuery.Append(fields.EmployeeCnt.ToString() + ",");
                 sbQuery.Append(fields.ChkRcdId_HW.ToString() + ",");
-                sbQuery.Append("CAST('" + fields.StartDate.ToString() + "' AS DATETIME), ");
-                sbQuery.Append("CAST('" + fields.EndDate.ToString() + "' AS DATETIME), ");
+                sbQuery.Append("CAST('" + fields.StartDate.ToString(CultureInfo.InvariantCulture) + "' AS DATETIME), ");
+                sbQuery.Append("CAST('" + fields.EndDate.ToString(CultureInfo.InvariantCulture) + "' AS DATETIME), ");
                 sbQuery.Append("getdate(), getdate(), ");
                 sbQuery.Append("'" + SqlEscape(fields.SerialNo) + "',");
                 sbQuery.Append("'" + SqlEscape(fields.SystemSerialNo) + "',");

@@ -41,10 +41,10 @@ namespace ReporterTool.Tests
 
         public string Output { get; private set; }
 
-        /// <summary>Rows of the usage database, columns joined by '|', one row a line.</summary>
-        public string Query(string sql)
+        /// <summary>Rows of the usage database (or another of the run folder), columns joined by '|', one row a line.</summary>
+        public string Query(string sql, string db = "usage.db")
         {
-            var start = new ProcessStartInfo("sqlite3", "\"" + Path.Combine(Dir, "usage.db") + "\" \"" + sql + "\"")
+            var start = new ProcessStartInfo("sqlite3", "\"" + Path.Combine(Dir, db) + "\" \"" + sql + "\"")
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true
@@ -152,12 +152,14 @@ namespace ReporterTool.Tests
                 "SELECT COUNT(*), MIN(UpdatedDate IS NOT NULL), MAX(Count) FROM SymCnt WHERE CompanyId = 'ACME'"));
         }
 
-        /// <summary>Lays the sample out (an RcdId run), deletes one of its files, then runs `m`.</summary>
-        static RunFolder MonthRunWithout(string file)
+        /// <summary>Lays the sample out (an RcdId run), deletes one of its files, runs the SQL on the system
+        /// database, then runs `m`.</summary>
+        static RunFolder MonthRunWithout(string file, string systemSql = "SELECT 1")
         {
             var run = new RunFolder();
             run.Run("RcdId");
             File.Delete(Path.Combine(run.Dir, file));
+            run.Query(systemSql, "VELSYS.db");
             Assert.Equal(0, run.Run("m"));
             return run;
         }
@@ -177,6 +179,23 @@ namespace ReporterTool.Tests
             RunFolder run = MonthRunWithout("Sm_InFD2.DAT");
             Assert.Equal("NPPR-0001-0002-3|NPNP-0001-0002-3|NPSY-0001-0002-3", run.Query(
                 "SELECT c.SerialNo, c.SystemSerialNo, a.SerialNo FROM CheckCnt c JOIN ApCheckCnt a ON a.CompanyId = c.CompanyId WHERE c.FreqType = 0 AND c.CompanyId = 'ACME'"));
+        }
+
+        [Fact]
+        public void SerialShorterThanSixteen_IsKeptWhole()
+        {
+            RunFolder run = MonthRunWithout("Sm_InFD2.DAT", "UPDATE Np_InFD2 SET SerialNo = 'NPPR-01' WHERE ModuleCd = 'PR'");
+            Assert.Equal("NPPR-01|NPPR-01", run.Query("SELECT (SELECT MAX(SerialNo) FROM CheckCnt), (SELECT MAX(SerialNo) FROM W21099Cnt)"));
+        }
+
+        [Fact]
+        public void FailedSerialLookup_IsLoggedAndEveryCompanyIsStillWrittenUnderNotFound()
+        {
+            RunFolder run = MonthRunWithout("Sm_InFD2.DAT", "DROP TABLE Np_InFD2");
+            Assert.Contains(Directory.GetFiles(Path.Combine(run.Dir, "eventlog", "Application"), "*.log").Select(File.ReadAllText),
+                entry => entry.Contains("EntryType: 2") && entry.Contains("CompanyID: ACME Database: ACME") && entry.Contains("Error 12"));
+            Assert.Equal("ACME|Not Found|Not Found\nPEOCO|Not Found|Not Found", run.Query(
+                "SELECT c.CompanyId, c.SerialNo, a.SerialNo FROM CheckCnt c JOIN ApCheckCnt a ON a.CompanyId = c.CompanyId WHERE c.FreqType = 0 ORDER BY 1"));
         }
     }
 }
