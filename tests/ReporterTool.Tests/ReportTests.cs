@@ -152,14 +152,15 @@ namespace ReporterTool.Tests
                 "SELECT COUNT(*), MIN(UpdatedDate IS NOT NULL), MAX(Count) FROM SymCnt WHERE CompanyId = 'ACME'"));
         }
 
-        /// <summary>Lays the sample out (an RcdId run), deletes one of its files, runs the SQL on the system
-        /// database, then runs `m`.</summary>
-        static RunFolder MonthRunWithout(string file, string systemSql = "SELECT 1")
+        /// <summary>Lays the sample out (an RcdId run), deletes one of its files, runs any SQL given on the
+        /// system database, then runs `m`.</summary>
+        static RunFolder MonthRunWithout(string file, string systemSql = null)
         {
             var run = new RunFolder();
             run.Run("RcdId");
             File.Delete(Path.Combine(run.Dir, file));
-            run.Query(systemSql, "VELSYS.db");
+            if (systemSql != null)
+                run.Query(systemSql, "VELSYS.db");
             Assert.Equal(0, run.Run("m"));
             return run;
         }
