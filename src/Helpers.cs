@@ -23,15 +23,15 @@ namespace BrineZa
         public static string FormatDateForPervasive(string datestring)
         {
             StringBuilder sb = new StringBuilder();
-            DateTime dvl;
+            DateTime dateValue;
 
-            if (ParseDate(datestring, out dvl))
+            if (ParseDate(datestring, out dateValue))
             {
-                sb.Append(dvl.Year.ToString());
+                sb.Append(dateValue.Year.ToString());
                 sb.Append('-');
-                sb.AppendFormat("{0:d2}", dvl.Month);
+                sb.AppendFormat("{0:d2}", dateValue.Month);
                 sb.Append('-');
-                sb.AppendFormat("{0:d2}", dvl.Day);
+                sb.AppendFormat("{0:d2}", dateValue.Day);
             }
             else
             {

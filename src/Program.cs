@@ -48,8 +48,8 @@ namespace BrineZa
             if (startDate != DateTime.MinValue && endDate != DateTime.MinValue)
             {
                 string serialNo = null;
-                string smSerialNo = null;
-                string npSerialNo = null;
+                string symSerialNo = null;
+                string systemSerialNo = null;
                 string versionNo = GetVersionNumber(exePath);
                 while (rdr.Read())
                 {
@@ -85,44 +85,44 @@ namespace BrineZa
                         }
                     }
 
-                    if (npSerialNo == null)
+                    if (systemSerialNo == null)
                     {
                         try
                         {
-                            npSerialNo = GetSystemSerialNumber(exePath, companyDb);
-                            if (string.IsNullOrEmpty(npSerialNo))
-                                npSerialNo = "Not Found";
+                            systemSerialNo = GetSystemSerialNumber(exePath, companyDb);
+                            if (string.IsNullOrEmpty(systemSerialNo))
+                                systemSerialNo = "Not Found";
                         }
                         catch (Exception ex)
                         {
-                            npSerialNo = "Not Found";
+                            systemSerialNo = "Not Found";
                             ex.Data.Add("Add2Message", "CompanyID: " + companyId + " Database: " + companyDb);
                             Helpers.LogError(ex, ex.Message.Contains("Error 12") ? System.Diagnostics.EventLogEntryType.Warning : System.Diagnostics.EventLogEntryType.Information);
                         }
 
-                        if (npSerialNo != "Not Found")
+                        if (systemSerialNo != "Not Found")
                         {
-                            npSerialNo = npSerialNo.Substring(0, Math.Min(16, npSerialNo.Length)).Trim();
+                            systemSerialNo = systemSerialNo.Substring(0, Math.Min(16, systemSerialNo.Length)).Trim();
                         }
                     }
-                    if (smSerialNo == null)
+                    if (symSerialNo == null)
                     {
                         try
                         {
-                            smSerialNo = GetSymSerialNumber(exePath, companyDb);
-                            if (string.IsNullOrEmpty(smSerialNo))
-                                smSerialNo = "Not Found";
+                            symSerialNo = GetSymSerialNumber(exePath, companyDb);
+                            if (string.IsNullOrEmpty(symSerialNo))
+                                symSerialNo = "Not Found";
                         }
                         catch (Exception ex)
                         {
-                            smSerialNo = "Not Found";
+                            symSerialNo = "Not Found";
                             ex.Data.Add("Add2Message", "CompanyID: " + companyId + " Database: " + companyDb);
                             Helpers.LogError(ex, ex.Message.Contains("Error 12") ? System.Diagnostics.EventLogEntryType.Warning : System.Diagnostics.EventLogEntryType.Information);
                         }
 
-                        if (smSerialNo != "Not Found")
+                        if (symSerialNo != "Not Found")
                         {
-                            smSerialNo = smSerialNo.Substring(0, Math.Min(16, smSerialNo.Length)).Trim();
+                            symSerialNo = symSerialNo.Substring(0, Math.Min(16, symSerialNo.Length)).Trim();
                         }
                     }
                     bool errorFlag = false;
@@ -152,7 +152,7 @@ namespace BrineZa
                                     CompanyId = companyId,
                                     CompanyDb = companyDb,
                                     SerialNo = serialNo,
-                                    SystemSerialNo = npSerialNo,
+                                    SystemSerialNo = systemSerialNo,
                                     VersionNo = versionNo,
                                     CheckCnt = (int)cntRow["CheckCnt"],
                                     EmployeeCnt = (int)cntRow["EmpCnt"],
@@ -189,13 +189,13 @@ namespace BrineZa
                         // Both calls check the same CompanyId/SerialNo/Year row. The flag from the
                         // W-2 call decides whether to insert or update.
                         int w2Cnt = GetW21099Cnt(companyId, serialNo, true, out bool isNew);
-                        int b99Cnt = GetW21099Cnt(companyId, serialNo, false, out bool isNew99);
+                        int cnt1099 = GetW21099Cnt(companyId, serialNo, false, out _);
 
                         UpdateW21099Cnt(new UpdateW21099Fields
                         {
                             CompanyId = companyId,
                             CountW2 = w2Cnt,
-                            Count1099 = b99Cnt,
+                            Count1099 = cnt1099,
                             Year = DateTime.Now.Year - 1,
                             SerialNo = serialNo
                         }, isNew);
@@ -213,7 +213,7 @@ namespace BrineZa
                         Console.Write("AP Check Cnt = " + checkCount.ToString());
                         UpdateApCheckTable(new UpdateFields
                         {
-                            SerialNo = smSerialNo,
+                            SerialNo = symSerialNo,
                             CompanyId = companyId,
                             VersionNo = versionNo,
                             CheckCnt = checkCount,
@@ -231,7 +231,7 @@ namespace BrineZa
                     {
                         UpdateSymTable(new UpdateSysFields
                         {
-                            SerialNo = smSerialNo,
+                            SerialNo = symSerialNo,
                             CompanyId = companyId,
                             Count = GetSymHitCnt(companyDb, startDate, endDate),
                             CreatedDate = startDate
@@ -477,7 +477,7 @@ namespace BrineZa
 
             DataAccess.ExecuteNonQuery(sbQuery.ToString(), VelvatraDbConfig.DbSqlConnectionString);
         }
-        #region Databse Methods
+        #region Database Methods
         public static PsqlDataReader GetCompanies()
         {
             StringBuilder sbQuery = new StringBuilder("SELECT ");
@@ -657,12 +657,12 @@ namespace BrineZa
         }
         public static string GetPrSerialNumber(string exePath, string cmpnyDb)
         {
-            string velvatraIni = exePath + "Sm_InFD2.DAT";
-            Console.WriteLine(velvatraIni);
+            string smInFd2Dat = exePath + "Sm_InFD2.DAT";
+            Console.WriteLine(smInFd2Dat);
             StringBuilder sbQuery = new StringBuilder("SELECT SerialNo FROM ");
             // Sm_InFD2.DAT beside the program selects the Sm_InFD2 table; otherwise Np_InFD2 is
             // read.
-            sbQuery.Append(File.Exists(velvatraIni) ? "Sm_InFD2" : "Np_InFD2");
+            sbQuery.Append(File.Exists(smInFd2Dat) ? "Sm_InFD2" : "Np_InFD2");
             sbQuery.Append(" WHERE ModuleCd = 'PR' ");
             Globals.VELVATRADataConnString = "ServerDSN = " + cmpnyDb + ";HOST = LocalHost";
             PsqlCommand cmd = DataAccess.CreatePsqlCommand(true);            
@@ -672,10 +672,10 @@ namespace BrineZa
 
         public static string GetSymSerialNumber(string exePath, string cmpnyDb)
         {
-            string velvatraIni = exePath + "Sm_InFD2.DAT";
-            Console.WriteLine(velvatraIni);
+            string smInFd2Dat = exePath + "Sm_InFD2.DAT";
+            Console.WriteLine(smInFd2Dat);
             StringBuilder sbQuery = new StringBuilder("SELECT SerialNo FROM ");
-            sbQuery.Append(File.Exists(velvatraIni) ? "Sm_InFD2" : "Np_InFD2");
+            sbQuery.Append(File.Exists(smInFd2Dat) ? "Sm_InFD2" : "Np_InFD2");
             sbQuery.Append(" WHERE ModuleCd = 'SY' ");
             Globals.VELVATRADataConnString = "ServerDSN = " + cmpnyDb + ";HOST = LocalHost";
             PsqlCommand cmd = DataAccess.CreatePsqlCommand(true);
@@ -684,12 +684,12 @@ namespace BrineZa
         }
         public static string GetSystemSerialNumber(string exePath, string cmpnyDb)
         {
-            string velvatraIni = exePath + "Sm_InFD2.DAT";
-            Console.WriteLine(velvatraIni);
+            string smInFd2Dat = exePath + "Sm_InFD2.DAT";
+            Console.WriteLine(smInFd2Dat);
             StringBuilder sbQuery = new StringBuilder("SELECT SerialNo FROM ");
             // The DAT file decides both the table and the module code: SM for Sm_InFD2, NP for
             // Np_InFD2.
-            if (File.Exists(velvatraIni))
+            if (File.Exists(smInFd2Dat))
             {
                 sbQuery.Append("Sm_InFD2");
                 sbQuery.Append(" WHERE ModuleCd = 'SM' ");
