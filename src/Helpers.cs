@@ -43,7 +43,7 @@ namespace BrineZa
         public static bool ParseDate(string dateString, out DateTime dateValue)
         {
             // Fixed to en-US so month-first patterns parse the same on every machine locale.
-            CultureInfo culture = new System.Globalization.CultureInfo("en-US");
+            CultureInfo culture = new CultureInfo("en-US");
 
             // "g" is the en-US short date plus short time, e.g. "3/7/2024 2:05 PM"; it is tried
             // first so such values keep parsing.
@@ -138,7 +138,7 @@ namespace BrineZa
             }
 
             // "." targets the local machine's Application log.
-            using (EventLog myLog = new System.Diagnostics.EventLog(logName, serverName, sourceName))
+            using (EventLog myLog = new EventLog(logName, serverName, sourceName))
             {
                 myLog.WriteEntry(message.ToString(), errorType);
             }

@@ -132,7 +132,6 @@ namespace BrineZa
                     {
                         try
                         {
-                            // Pass the frequency parameter to GetCheckAndEmpCnt
                             if (errorFlag)
                             {
                                 continue;
@@ -161,9 +160,9 @@ namespace BrineZa
                                     EndDate = endDate,
                                     FreqType = i
                                 });
-                                // Only companies in categories 3 and 4 get per-client check
-                                // counts.
-                                if (category == 3 || category == 4)
+                                // Only professional employer organizations and fiscal agents get
+                                // per-client check counts.
+                                if (category == Constants.CompanyCategory.ProfessionalEmpOrganization || category == Constants.CompanyCategory.FiscalAgent)
                                 {
                                     GetClientCheckCnt(companyDb, result, startDate, endDate);
                                 }
@@ -361,7 +360,6 @@ namespace BrineZa
             Globals.VELVATRADataConnString = "ServerDSN = " + cmpnyDb + ";HOST = LocalHost";
             PsqlCommand cmd = DataAccess.CreatePsqlCommand();
             StringBuilder sbQuery = new StringBuilder("");
-            sbQuery.Length = 0;
             sbQuery.Append("SELECT COUNT(*) FROM ");
             sbQuery.Append("Pr_TaxRespA tx ");
             sbQuery.Append("WHERE ");
@@ -425,7 +423,6 @@ namespace BrineZa
             if (isNew)
             {
                 //Build the sql text string
-                sbQuery.Length = 0;
                 sbQuery.Append("INSERT INTO ");
                 sbQuery.Append("W21099Cnt");
                 sbQuery.Append(" (CompanyId, CntW2, Cnt1099, Year, DateReceived, SerialNo) ");
@@ -441,7 +438,6 @@ namespace BrineZa
             }
             else
             {
-                sbQuery.Length = 0;
                 sbQuery.Append("UPDATE ");
                 sbQuery.Append("W21099Cnt");
                 sbQuery.Append(" SET  CntW2 = ");
@@ -618,8 +614,7 @@ namespace BrineZa
             cmd.Parameters.Clear();
             cmd.Parameters.AddWithValue("@Year", year);
             cmd.Parameters.AddWithValue("@Supplemental", false);
-            // ReportingClass 0 is counted for W-2 and 1 for 1099.
-            cmd.Parameters.AddWithValue("@ReportingClass", w2 ? 0 : 1);
+            cmd.Parameters.AddWithValue("@ReportingClass", w2 ? Constants.ReportingClass.W2 : Constants.ReportingClass.Ten99);
             cmd.CommandText = sbQuery.ToString();
 
             return Int32.Parse(DataAccess.ExecuteScalar(cmd, "System.Int32"));
@@ -756,8 +751,6 @@ namespace BrineZa
         {
             // Define the insert statement
             StringBuilder sbQuery = new StringBuilder();
-
-            sbQuery.Length = 0;
             sbQuery.Append("INSERT INTO ");
             sbQuery.Append("ClntChkCnt");
             sbQuery.Append(" (ChkCnt_ID, ClntPRChkCnt, ClientCode) ");
@@ -777,7 +770,7 @@ namespace BrineZa
             // current one. For example, on a Wednesday (3) it steps back 10 days to the previous
             // Sunday, and the end date is 6 days later. The time of day carries over from
             // DateTime.Now.
-            int subCnt = ((int)DateTime.Now.DayOfWeek - 0);
+            int subCnt = (int)DateTime.Now.DayOfWeek - (int)DayOfWeek.Sunday;
             startDate = DateTime.Now.AddDays(-subCnt - 7);
             endDate = startDate.AddDays(6);
         }
@@ -786,7 +779,7 @@ namespace BrineZa
             // Gives the whole previous calendar month. For example, a run on 15 March yields 1
             // February through the last day of February, 28 or 29. A run in January yields
             // December of the prior year.
-            var fDate = new DateTime(DateTime.Now.Year, DateTime.Now.Month, 01);
+            var fDate = new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1);
             startDate = fDate.AddMonths(-1);
             fDate = new DateTime(startDate.Year, startDate.Month, 1);
             fDate = fDate.AddMonths(1);
