@@ -41,10 +41,6 @@ namespace BrineZa
 				}
 
             }
-            catch (Exception)
-            {
-                throw;
-            }
             finally
             {
                 try
@@ -214,22 +210,15 @@ namespace BrineZa
         public static int ExecuteScalar(string queryString, string connectionString)
         {
             int counter;
-            try
+            using (System.Data.SqlClient.SqlConnection connection = new System.Data.SqlClient.SqlConnection(connectionString))
             {
-                using (System.Data.SqlClient.SqlConnection connection = new System.Data.SqlClient.SqlConnection(connectionString))
+                System.Data.SqlClient.SqlCommand command = new System.Data.SqlClient.SqlCommand(queryString, connection)
                 {
-                    System.Data.SqlClient.SqlCommand command = new System.Data.SqlClient.SqlCommand(queryString, connection)
-                    {
-                        CommandTimeout = 1000
-                    };
+                    CommandTimeout = 1000
+                };
 
-                    command.Connection.Open();
-                    counter = (Int32)command.ExecuteScalar();
-                }
-            }
-            catch(Exception)
-            {
-                throw;
+                command.Connection.Open();
+                counter = (Int32)command.ExecuteScalar();
             }
             return counter;
         }
@@ -237,21 +226,14 @@ namespace BrineZa
         public static int ExecuteSQLScalar(System.Data.SqlClient.SqlCommand command, string connectionString)
         {
             int counter;
-            try
+            using (System.Data.SqlClient.SqlConnection connection = new System.Data.SqlClient.SqlConnection(connectionString))
             {
-                using (System.Data.SqlClient.SqlConnection connection = new System.Data.SqlClient.SqlConnection(connectionString))
-                {
-                    // The caller's command is bound to a new connection that is disposed on
-                    // return, leaving the command with a closed connection.
-                    command.Connection = connection;
-                    command.Connection.Open();
-                    command.CommandTimeout = 1000;
-                    counter = (Int32)command.ExecuteScalar();
-                }
-            }
-            catch(Exception)
-            {
-                throw;
+                // The caller's command is bound to a new connection that is disposed on
+                // return, leaving the command with a closed connection.
+                command.Connection = connection;
+                command.Connection.Open();
+                command.CommandTimeout = 1000;
+                counter = (Int32)command.ExecuteScalar();
             }
             return counter;
         }
